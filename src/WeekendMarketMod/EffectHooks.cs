@@ -12,7 +12,7 @@ namespace WeekendMarketMod
 {
     /// <summary>Mixer effects. Player effects are keyed and run while held: screen overlays and a
     /// night light. NPC effects make the NPC who drank a mixer speak a few of its lines.</summary>
-    internal static class EffectHooks
+    public static class EffectHooks
     {
         // how long a held effect may run before we assume its off message was lost.
         private const float MaxSeconds = 600f;
@@ -150,7 +150,7 @@ namespace WeekendMarketMod
                 _owl.color = new Color(.82f, .78f, 1f);
                 _owl.shadows = LightShadows.None;
             }
-            catch (Exception ex) { ModEntry.Log?.Warning("Night Owl: " + ex.Message); }
+            catch (Exception ex) { Wm.Log?.Warning("Night Owl: " + ex.Message); }
         }
 
         /// <summary>Screen drawing for the active player effects — only on Repaint, and GUI.color
@@ -158,7 +158,7 @@ namespace WeekendMarketMod
         public static void Draw()
         {
             // A missing ScreenFx setting counts as on.
-            if (Active.Count == 0 || !(ModEntry.ScreenFx?.Value ?? true)) return;
+            if (Active.Count == 0 || !(Wm.ScreenFx?.Value ?? true)) return;
             // IMGUI calls this for layout and input events too; drawing only on Repaint avoids
             // drawing twice.
             if (Event.current == null || Event.current.type != EventType.Repaint) return;

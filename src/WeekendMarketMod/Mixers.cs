@@ -17,6 +17,7 @@ using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Storage;
 using UnityEngine;
 using ZenroLix;
+using Fx = WeekendMarketMod.EffectHooks;
 
 namespace WeekendMarketMod;
 

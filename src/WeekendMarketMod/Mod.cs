@@ -9,6 +9,7 @@
 using MelonLoader;
 using ElleFen;
 using ZenroLix;
+using Fx = WeekendMarketMod.EffectHooks;
 
 namespace WeekendMarketMod;
 
