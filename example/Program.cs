@@ -14,19 +14,24 @@ using MelonLoader;
 using StandIn;
 using UnityEngine;
 using WeekendMarketMod;
-using Player = Il2CppScheduleOne.PlayerScripts.Player;
+using Il2CppScheduleOne;
+using Il2CppScheduleOne.PlayerScripts;
 
 var day = args.Length > 0 && Enum.TryParse<S1API.GameTime.Day>(args[0], true, out var d) ? d : S1API.GameTime.Day.Friday;
 int hhmm = args.Length > 1 && int.TryParse(args[1], out var t) ? t : 1400;
-float cash = args.Length > 2 && float.TryParse(args[2], out var c) ? c : 500f;
+float cash = args.Length > 2 && float.TryParse(args[2], out var c) ? c : 20000f;
 var steps = args.Skip(3).ToList();
 if (steps.Count == 0)
     steps = ("frames:120 frames:840 walk:stall frames:2 tap:use frames:3 tap:Alpha1 frames:2 click:2,5 frames:2 " +
-             "set:PriceMultiplier=100 tap:Alpha3 frames:2 set:PriceMultiplier=1 fill tap:Alpha4 frames:2 tap:Escape frames:4 " +
-             "set:DevKeys=true tap:LeftControl+M frames:2 tap:LeftControl+LeftShift+M tap:LeftControl+LeftAlt+M tap:KeypadPlus " +
-             "mix:ogkush,ballistic_yoke take:agro frames:2 clear:agro time:Sunday,1900 frames:400 time:Monday,0600 frames:70 unload frames:2").Split(' ').ToList();
+             "set:PriceMultiplier=100 tap:Alpha3 frames:2 set:PriceMultiplier=1 tap:Escape frames:4 " +
+             "mix:ogkush,ballistic_yoke frames:40 take:agro frames:2 clear:agro frames:2 time:Sunday,1900 frames:400 " +
+             "time:Monday,0600 frames:70 set:DevKeys=true tap:LeftControl+M frames:2 tap:KeypadMultiply frames:2 " +
+             "tap:LeftControl+LeftShift+M tap:KeypadDivide walk:stall frames:2 tap:use frames:3 fill tap:Alpha6 frames:2 " +
+             "tap:Escape frames:4 tap:LeftControl+LeftAlt+M tap:KeypadPlus unload frames:2").Split(' ').ToList();
 
 var save = Path.Combine(Path.GetTempPath(), "wm_example_save");
+// A fresh save each run, so this week's texts haven't gone out yet.
+if (Directory.Exists(save)) Directory.Delete(save, true);
 Directory.CreateDirectory(save);
 var mod = new MarketCore();
 mod.OnInitializeMelon();
@@ -50,7 +55,7 @@ void Frame()
     Show("shop window", MarketScreen.Open ? "open" : "closed");
     Show("shop message", MarketScreen._toast ?? "none");
     Show("cash", Market.Cash.ToString("0"));
-    Show("pockets", World.Pockets());
+    Show("pockets", string.Join(", ", PlayerInventory.Instance?.Slots.Where(i => i != null).Select(i => $"{i.Quantity} {i.Name}") ?? new string[0]));
     Show("effects on", string.Join(",", Mixers.All.Where(m => EffectHooks.Has(m.FxKey)).Select(m => m.FxKey)));
 }
 void Show(string what, string now)
@@ -94,7 +99,7 @@ foreach (var step in steps)
             var rect = arg == "close" ? MarketScreen.R(802, 18, 130, 40)
                 : MarketScreen.R(736 + 62 * Array.IndexOf(new[] { 1, 5, 10 }, int.Parse(arg.Split(',')[1])),
                                  112 + 98 * (int.Parse(arg.Split(',')[0]) - 1) + 24, 56, 42);
-            Engine.SetMouse(rect.center);
+            Engine.SetMouse(new Vector2(rect.x + rect.width / 2f, rect.y + rect.height / 2f));
             Engine.Click();
             Frame();
             break;
@@ -112,14 +117,20 @@ foreach (var step in steps)
             World.SetTime(Enum.Parse<S1API.GameTime.Day>(arg.Split(',')[0], true), int.Parse(arg.Split(',')[1]));
             break;
         case "mix":
-            World.CreateMix(arg.Split(',')[0], Mixers.ByKey(arg.Split(',')[1]).Id);
+            World.CreateMix(arg.Split(',')[0], Mixers.ByKey(arg.Split(',')[1]).Id, arg.Replace(',', '_'));
             break;
         case "take":
         case "clear":
-            World.Consume(Mixers.ByKey(arg).Effect, verb == "take");
+            // The player takes a product with the mixer's effect, or it wears off.
+            if (verb == "take") Mixers.ByKey(arg).Effect.ApplyToPlayer(Player.Local);
+            else Mixers.ByKey(arg).Effect.ClearFromPlayer(Player.Local);
             break;
         case "fill":
-            World.FillPockets();
+            // Every stack is topped up and every empty slot gets a full stack of a vanilla product.
+            var inv = PlayerInventory.Instance;
+            for (int i = 0; i < inv.Slots.Length; i++)
+                if (inv.Slots[i] == null) inv.Slots[i] = Registry.GetItem("ogkush").GetDefaultInstance(20);
+                else inv.Slots[i].Quantity = inv.Slots[i].StackLimit;
             break;
         case "unload":
             World.Unload();

@@ -357,12 +357,9 @@ namespace Il2CppScheduleOne.Product
         public NewMixOperation CurrentMixOperation;
         public List<MixRecipeData> MixRecipes = new();
 
-        // Every known product gets its materials.
+        // The manager comes up; the game's own products already carry their baked looks.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Start()
-        {
-            foreach (var d in AllProducts) d?.Build();
-        }
+        public void Start() { }
 
         public void FinishAndNameMix(string productID, string ingredientID, string mixName, string mixID)
             => RpcLogic___FinishAndNameMix_4237212309(productID, ingredientID, mixName, mixID);

@@ -29,6 +29,9 @@ namespace MelonLoader
             public void Error(string text) => Write("Error", text);
         }
 
+        public static void Msg(string text) => Write("Msg", text);
+        public static void Warning(string text) => Write("Warning", text);
+
         internal static void Write(string kind, string text)
         {
             var line = $"[{kind}] {text}";
@@ -55,6 +58,8 @@ namespace MelonLoader
         internal readonly Dictionary<string, MelonPreferences_Entry> Entries = new();
         public string Identifier { get; internal set; }
         public string DisplayName { get; internal set; }
+
+        public MelonPreferences_Entry GetEntry(string identifier) => Entries.GetValueOrDefault(identifier);
 
         // An existing entry of the same id is returned as it stands, like a loaded setting.
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null, string description = null)

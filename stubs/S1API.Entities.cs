@@ -27,7 +27,8 @@ namespace S1API.Entities
         public virtual void OnDestroyed() { }
 
         public void Revive() => IsConscious = true;
-        public void SendTextMessage(string message) => TextMessages.Add(message);
+        // The phone shows the text: here, a console line.
+        public void SendTextMessage(string message) { TextMessages.Add(message); Console.WriteLine($"[phone] {FirstName} {LastName}: {message}"); }
 
         internal void Spawn()
         {
@@ -98,7 +99,8 @@ namespace S1API.Entities
     public class NPCDialogue
     {
         public List<string> WorldTexts { get; } = new();
-        public void ShowWorldText(string text, float duration) => WorldTexts.Add(text);
+        // A speech bubble over the NPC: here, a console line.
+        public void ShowWorldText(string text, float duration) { WorldTexts.Add(text); Console.WriteLine($"[says] {text}"); }
     }
 
     public class NPCRelationship

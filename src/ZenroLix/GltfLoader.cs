@@ -8,7 +8,6 @@
 using System.Text.Json;
 using MelonLoader;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace ZenroLix
 {
@@ -117,7 +116,6 @@ namespace ZenroLix
                     for (int i = 0; i < tri.Length; i += 3) (tri[i + 1], tri[i + 2]) = (tri[i + 2], tri[i + 1]);
 
                     var mesh = new Mesh { name = go.name };
-                    if (verts.Length > 65535) mesh.indexFormat = IndexFormat.UInt32;
                     mesh.vertices = verts;
                     mesh.triangles = tri;
                     mesh.RecalculateNormals();
