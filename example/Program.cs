@@ -3,8 +3,9 @@
  * raises the pre-load event, loads a save in the stand-in world and then runs the steps given on
  * the command line, one frame at a time at 60 fps, printing the mod's log and what changes on screen.
  *
- *   dotnet run --project example -- [day hhmm cash] [steps...]
+ *   dotnet run --project example -- [set:Entry=value...] [day hhmm cash] [steps...]
  *
+ * Settings before the day stand as saved ones: they are in the mod's category when it starts.
  * Steps: frames:N  tap:KEY[+KEY...] (modifiers held, the last key tapped; "use" is the use key)
  *        walk:stall | walk:away  click:ROW,QTY (a buy button) | click:close  set:Entry=value
  *        time:Day,hhmm  mix:base,mixerKey  take:fxKey | clear:fxKey  fill  unload | load
@@ -17,6 +18,8 @@ using WeekendMarketMod;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.PlayerScripts;
 
+var saved = args.TakeWhile(a => a.StartsWith("set:")).ToArray();
+args = args[saved.Length..];
 var day = args.Length > 0 && Enum.TryParse<S1API.GameTime.Day>(args[0], true, out var d) ? d : S1API.GameTime.Day.Friday;
 int hhmm = args.Length > 1 && int.TryParse(args[1], out var t) ? t : 1400;
 float cash = args.Length > 2 && float.TryParse(args[2], out var c) ? c : 20000f;
@@ -33,6 +36,8 @@ var save = Path.Combine(Path.GetTempPath(), "wm_example_save");
 // A fresh save each run, so this week's texts haven't gone out yet.
 if (Directory.Exists(save)) Directory.Delete(save, true);
 Directory.CreateDirectory(save);
+foreach (var s in saved)
+    MelonPreferences.CreateCategory(Wm.Folder).CreateEntry(s[4..].Split('=')[0], s.Split('=')[1]);
 var mod = new MarketCore();
 mod.OnInitializeMelon();
 World.PreLoad();

@@ -61,11 +61,13 @@ namespace MelonLoader
 
         public MelonPreferences_Entry GetEntry(string identifier) => Entries.GetValueOrDefault(identifier);
 
-        // An existing entry of the same id is returned as it stands, like a loaded setting.
+        // An existing entry of the same id is returned as it stands; a saved setting read as text
+        // before the mod made its entry takes the entry's type now.
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null, string description = null)
         {
             if (Entries.TryGetValue(identifier, out var e) && e is MelonPreferences_Entry<T> t) return t;
-            var n = new MelonPreferences_Entry<T> { Identifier = identifier, DisplayName = display_name ?? identifier, Description = description, Value = default_value, DefaultValue = default_value };
+            var value = e is MelonPreferences_Entry<string> s ? (T)Convert.ChangeType(s.Value, typeof(T), System.Globalization.CultureInfo.InvariantCulture) : default_value;
+            var n = new MelonPreferences_Entry<T> { Identifier = identifier, DisplayName = display_name ?? identifier, Description = description, Value = value, DefaultValue = default_value };
             Entries[identifier] = n;
             return n;
         }
@@ -77,7 +79,7 @@ namespace MelonLoader
 
         public static MelonPreferences_Category CreateCategory(string identifier, string display_name = null)
         {
-            if (Categories.TryGetValue(identifier, out var c)) return c;
+            if (Categories.TryGetValue(identifier, out var c)) { c.DisplayName = display_name ?? c.DisplayName; return c; }
             return Categories[identifier] = new MelonPreferences_Category { Identifier = identifier, DisplayName = display_name ?? identifier };
         }
 
