@@ -204,7 +204,7 @@ public sealed class MarketTests : IDisposable
     }
 
     [Fact]
-    public void ProductsAreRecolouredOnLoadAndAMixTakesItsColourFromItsParentAndMixer()
+    public void ProductsAreRecolouredOnLoadAndAMixTakesItsColourFromItsParentAndMixerUnlessColoursAreOff()
     {
         Load(Day.Friday);
         var kush = Registry.GetItem<Il2CppScheduleOne.Product.WeedDefinition>("ogkush");
@@ -216,6 +216,12 @@ public sealed class MarketTests : IDisposable
         Assert.Equal("ogkush", Recolor.Links["kush_mix"].Parent);
         Assert.Equal(Palette.Mixed(Recolor.CoreOf("ogkush"), Palette.Tint(mixer.Id), "kush_mix").ToString(), Recolor.Applied["kush_mix"]);
         Assert.False(Recolor.Eligible("other:mix"));
+
+        // With product colours off a new mix keeps the game's own colours.
+        Recolor.On = false;
+        World.CreateMix("ogkush", mixer.Id, "plain_mix");
+        Recolor.On = true;
+        Assert.False(Recolor.Applied.ContainsKey("plain_mix"));
     }
 
     [Fact]
