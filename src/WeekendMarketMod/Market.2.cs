@@ -97,11 +97,13 @@ namespace WeekendMarketMod
             {
                 _nextCheck = Time.unscaledTime + 1f;
                 bool want = Wanted();
+                // A search the weekend's end cuts short leaves no tries behind for the next weekend.
+                if (!want) _tries = 0;
 
                 if (want && _stall == null && !_gaveUp)
                 {
-                    // Each failed Find counts one try, once a second. After 30, about half a
-                    // minute, it stops until the next Reset.
+                    // Each failed Find counts one try, once a second. After 30 in one weekend,
+                    // about half a minute, it stops until the next Reset.
                     if (Spot.Find()) Build();
                     else if (++_tries >= 30)
                     {

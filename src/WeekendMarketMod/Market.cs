@@ -117,10 +117,12 @@ public static class Market
         {
             _nextCheck = Time.unscaledTime + 1f;
             var want = Wanted();
+            // A search the weekend's end cuts short leaves no tries behind for the next weekend.
+            if (!want) _tries = 0;
             if (want && _stall == null && !_gaveUp)
             {
-                // Each failed search counts one try; after 30, _gaveUp ends the search until Reset
-                // or DevOpenHere clears it.
+                // Each failed search counts one try; after 30 in one weekend, _gaveUp ends the
+                // search until Reset or DevOpenHere clears it.
                 if (Spot.Find()) Build();
                 else if (++_tries >= 30)
                 {

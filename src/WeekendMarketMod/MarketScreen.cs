@@ -253,14 +253,14 @@ public static class MarketScreen
             float price = Market.PriceOf(m);
             if (hot)
             {
-                Label(560, y + 6, 160, 22, "WEEKEND DEAL", 13, Gold, TextAnchor.LowerCenter);
-                Label(560, y + 26, 160, 26, Money(price) + "  ", 20, Gold, TextAnchor.LowerCenter);
+                Label(560, y + 6, 160, 22, "WEEKEND DEAL", 13, Gold, TextAnchor.MiddleRight);
+                Label(560, y + 26, 160, 26, Money(price) + "  ", 20, Gold, TextAnchor.MiddleRight);
                 Label(560, y + 52, 160, 20, "was " + Money(Market.BasePrice(m)), 12, Sub,
-                      TextAnchor.LowerCenter, bold: false);
+                      TextAnchor.MiddleRight, bold: false);
             }
             else
             {
-                Label(560, y + 24, 160, 40, Money(price), 22, Color.white, TextAnchor.LowerCenter);
+                Label(560, y + 24, 160, 40, Money(price), 22, Color.white, TextAnchor.MiddleRight);
             }
 
             // Each button is enabled only if the cash covers price times quantity. At price 1600

@@ -46,11 +46,11 @@ public sealed class MarketTests : IDisposable
         Frames(frames);
     }
 
-    static void Frames(int n)
+    static void Frames(int n, float dt = 1f / 60f)
     {
         for (; n > 0; n--)
         {
-            Engine.BeginFrame(1f / 60f);
+            Engine.BeginFrame(dt);
             _mod.OnUpdate();
             _mod.OnLateUpdate();
             Engine.Gui(_mod.OnGUI);
@@ -91,6 +91,21 @@ public sealed class MarketTests : IDisposable
         Frames(61);
         Assert.False(Market.IsOpen);
         Assert.DoesNotContain(S1API.Map.MapPOIManager.All, p => p.ID == Market.PoiId);
+
+        // Tries spent on a search that Sunday's end cut short leave the next weekend its full search.
+        World.Unload();
+        Frames(1);
+        Load(Day.Sunday, frames: 0);
+        var ground = UnityEngine.Object.FindObjectsOfType<BoxCollider>().Where(c => c.name.StartsWith("Ground_")).ToArray();
+        foreach (var g in ground) g.enabled = false;
+        Frames(20, 1f);
+        World.SetTime(Day.Monday, 600);
+        Frames(2, 1f);
+        World.SetTime(Day.Friday, 600);
+        Frames(15, 1f);
+        foreach (var g in ground) g.enabled = true;
+        Frames(2, 1f);
+        Assert.True(Market.IsOpen);
     }
 
     [Fact]
