@@ -1,21 +1,23 @@
+/*
+ * Holds an RGB colour as three floats and prints it as a "#RRGGBB" string, each channel converted
+ * by Palette.Byte.
+ */
 namespace WeekendMarketMod;
 
-internal struct ColorRgb
+/// <summary>A plain RGB colour that prints as a hex code.</summary>
+public struct ColorRgb
 {
-    public float Red;
-    public float Green;
-    public float Blue;
+    public float R;
+    public float G;
+    public float B;
 
     public ColorRgb(float r, float g, float b)
     {
-        Red = r;
-        Green = g;
-        Blue = b;
+        R = r;
+        G = g;
+        B = b;
     }
 
-    /// <summary>
-    /// Formats as "#" followed by two uppercase hex digits per channel from Palette.Byte.
-    /// </summary>
-    public override string ToString() =>
-        $"#{Palette.Byte(Red):X2}{Palette.Byte(Green):X2}{Palette.Byte(Blue):X2}";
+    public override string ToString()
+        => $"#{Palette.Byte(R):X2}{Palette.Byte(G):X2}{Palette.Byte(B):X2}";
 }

@@ -19,7 +19,7 @@ public static class Palette
     /// Rounds, then clamps, so channels outside 0..1 saturate instead of wrapping; 0.5 gives 128.
     /// </summary>
     public static byte Byte(float v) => (byte)Math.Clamp((int)MathF.Round(v * 255f), 0, 255);
-    public static Color32 ToColor32(C3 c) => new(Byte(c.R), Byte(c.G), Byte(c.B), 255);
+    public static Color32 ToColor32(ColorRgb c) => new(Byte(c.R), Byte(c.G), Byte(c.B), 255);
 
     /// <summary>Case-insensitive FNV-1a hash of <c>id + salt + seed</c>, finished with an avalanche mix; the same input always gives the same value.</summary>
     public static uint Hash(string s, string salt)
@@ -71,7 +71,7 @@ public static class Palette
     private static float Clamp01(float x) => x < 0f ? 0f : x > 1f ? 1f : x;
 
     /// <summary>Hue/saturation/value in <c>0..1</c> → RGB.</summary>
-    public static C3 Hsv(float h, float s, float v)
+    public static ColorRgb Hsv(float h, float s, float v)
     {
         // Frac wraps any hue into 0..1 before scaling, so callers may pass h + 0.5 or a negative
         // hue; 1.05 acts as 0.05.
@@ -85,16 +85,16 @@ public static class Palette
         var t = v * (1 - (s * (1 - f)));
         return (i % 6) switch
         {
-            0 => new C3(v, t, p),
-            1 => new C3(q, v, p),
-            2 => new C3(p, v, t),
-            3 => new C3(p, q, v),
-            4 => new C3(t, p, v),
-            _ => new C3(v, p, q),
+            0 => new ColorRgb(v, t, p),
+            1 => new ColorRgb(q, v, p),
+            2 => new ColorRgb(p, v, t),
+            3 => new ColorRgb(p, q, v),
+            4 => new ColorRgb(t, p, v),
+            _ => new ColorRgb(v, p, q),
         };
     }
 
-    public static void ToHsv(C3 c, out float h, out float s, out float v)
+    public static void ToHsv(ColorRgb c, out float h, out float s, out float v)
     {
         var cmax = MathF.Max(c.R, MathF.Max(c.G, c.B));
         var cmin = MathF.Min(c.R, MathF.Min(c.G, c.B));
@@ -118,16 +118,16 @@ public static class Palette
     /// <summary>
     /// t is not clamped, so values outside 0..1 extrapolate past a or b.
     /// </summary>
-    public static C3 Lerp(C3 a, C3 b, float t) => new(
+    public static ColorRgb Lerp(ColorRgb a, ColorRgb b, float t) => new(
         a.R + (b.R - a.R) * t,
         a.G + (b.G - a.G) * t,
         a.B + (b.B - a.B) * t);
 
     /// <summary>The colour the seed picks for an id: hashed hue, with saturation and value kept in a lively range.</summary>
-    public static C3 Root(string id) => Hsv(Rand(id, "hue"), 0.55f + (0.4f * Rand(id, "sat")), 0.62f + (0.33f * Rand(id, "val")));
+    public static ColorRgb Root(string id) => Hsv(Rand(id, "hue"), 0.55f + (0.4f * Rand(id, "sat")), 0.62f + (0.33f * Rand(id, "val")));
 
     /// <summary>A mix of two colours, with a little per-id wobble in hue, saturation and value.</summary>
-    public static C3 Mixed(C3 parent, C3 tint, string id)
+    public static ColorRgb Mixed(ColorRgb parent, ColorRgb tint, string id)
     {
         var mix = Lerp(parent, tint, 0.45f);
         ToHsv(mix, out var h, out var s, out var v);
@@ -143,18 +143,18 @@ public static class Palette
     /// Weed: the main colour is the core itself, the secondary a slightly shifted, darker hue, and the leaf and stem are natural greens
     /// blended a little towards the core hue.
     /// </summary>
-    public static void Weed(C3 core, string id, out Color32 main, out Color32 sec, out Color32 leaf, out Color32 stem)
+    public static void Weed(ColorRgb core, string id, out Color32 main, out Color32 sec, out Color32 leaf, out Color32 stem)
     {
         ToHsv(core, out var h, out var s, out var v);
         main = ToColor32(Hsv(h, s, v));
         // The hue shifts by 0.05..0.13, and the value never drops below 0.16.
         sec = ToColor32(Hsv(h + 0.05f + (0.08f * Rand(id, "sec")), s * 0.85f, Math.Clamp(v * 0.72f, 0.16f, 1f)));
-        leaf = ToColor32(Lerp(new C3(0.26f, 0.40f, 0.15f), Hsv(h, s, v * 0.70f), 0.3f));
-        stem = ToColor32(Lerp(new C3(0.42f, 0.46f, 0.27f), Hsv(h, s * 0.6f, v), 0.2f));
+        leaf = ToColor32(Lerp(new ColorRgb(0.26f, 0.40f, 0.15f), Hsv(h, s, v * 0.70f), 0.3f));
+        stem = ToColor32(Lerp(new ColorRgb(0.42f, 0.46f, 0.27f), Hsv(h, s * 0.6f, v), 0.2f));
     }
 
     /// <summary>Meth: a bright, slightly desaturated core colour and a paler halo of the same hue.</summary>
-    public static void Meth(C3 core, out Color32 main, out Color32 sec)
+    public static void Meth(ColorRgb core, out Color32 main, out Color32 sec)
     {
         ToHsv(core, out var h, out var s, out var v);
         main = ToColor32(Hsv(h, s * 0.8f, 0.82f + (0.18f * v)));
@@ -162,7 +162,7 @@ public static class Palette
     }
 
     /// <summary>Cocaine: paler than meth, still tinted by the core hue.</summary>
-    public static void Cocaine(C3 core, out Color32 main, out Color32 sec)
+    public static void Cocaine(ColorRgb core, out Color32 main, out Color32 sec)
     {
         ToHsv(core, out var h, out var s, out var v);
         main = ToColor32(Hsv(h, s * 0.55f, 0.88f + (0.12f * v)));
@@ -170,7 +170,7 @@ public static class Palette
     }
 
     /// <summary>Shrooms: the primary is the core hue, the secondary a pale neighbouring hue, and the optional spots sit on the complement.</summary>
-    public static void Shroom(C3 core, string id, out Color32 primary, out Color32 secondary, out bool spots, out Color32 spotsColor)
+    public static void Shroom(ColorRgb core, string id, out Color32 primary, out Color32 secondary, out bool spots, out Color32 spotsColor)
     {
         ToHsv(core, out var h, out var s, out var v);
         primary = ToColor32(Hsv(h, s, v * 0.92f));
@@ -183,24 +183,24 @@ public static class Palette
     // --- Tint cache --------------------------------------------------------------------------------------------------------------------------------
     // Known mixers start with a recognisable colour; others are filled in from the game's registry or the seed and cached here.
 
-    private static readonly Dictionary<string, C3> Tints = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly Dictionary<string, ColorRgb> Tints = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["cuke"] = new C3(0.35f, 0.78f, 0.30f),
-        ["banana"] = new C3(0.98f, 0.88f, 0.25f),
-        ["paracetamol"] = new C3(0.95f, 0.95f, 0.97f),
-        ["donut"] = new C3(0.96f, 0.55f, 0.75f),
-        ["viagra"] = new C3(0.25f, 0.45f, 0.95f),
-        ["mouthwash"] = new C3(0.20f, 0.85f, 0.85f),
-        ["flumedicine"] = new C3(0.85f, 0.15f, 0.25f),
-        ["gasoline"] = new C3(0.95f, 0.60f, 0.10f),
-        ["energydrink"] = new C3(0.60f, 0.95f, 0.20f),
-        ["motoroil"] = new C3(0.14f, 0.11f, 0.09f),
-        ["megabean"] = new C3(0.45f, 0.28f, 0.12f),
-        ["chili"] = new C3(0.95f, 0.25f, 0.08f),
-        ["battery"] = new C3(0.25f, 0.60f, 1.00f),
-        ["iodine"] = new C3(0.55f, 0.25f, 0.05f),
-        ["addy"] = new C3(0.95f, 0.50f, 0.15f),
-        ["horsesemen"] = new C3(0.90f, 0.88f, 0.80f),
+        ["cuke"] = new ColorRgb(0.35f, 0.78f, 0.30f),
+        ["banana"] = new ColorRgb(0.98f, 0.88f, 0.25f),
+        ["paracetamol"] = new ColorRgb(0.95f, 0.95f, 0.97f),
+        ["donut"] = new ColorRgb(0.96f, 0.55f, 0.75f),
+        ["viagra"] = new ColorRgb(0.25f, 0.45f, 0.95f),
+        ["mouthwash"] = new ColorRgb(0.20f, 0.85f, 0.85f),
+        ["flumedicine"] = new ColorRgb(0.85f, 0.15f, 0.25f),
+        ["gasoline"] = new ColorRgb(0.95f, 0.60f, 0.10f),
+        ["energydrink"] = new ColorRgb(0.60f, 0.95f, 0.20f),
+        ["motoroil"] = new ColorRgb(0.14f, 0.11f, 0.09f),
+        ["megabean"] = new ColorRgb(0.45f, 0.28f, 0.12f),
+        ["chili"] = new ColorRgb(0.95f, 0.25f, 0.08f),
+        ["battery"] = new ColorRgb(0.25f, 0.60f, 1.00f),
+        ["iodine"] = new ColorRgb(0.55f, 0.25f, 0.05f),
+        ["addy"] = new ColorRgb(0.95f, 0.50f, 0.15f),
+        ["horsesemen"] = new ColorRgb(0.90f, 0.88f, 0.80f),
     };
 
     public static void SetTint(string mixerId, Color c)
@@ -209,16 +209,16 @@ public static class Palette
         {
             // Overwrites any cached or built-in colour. Alpha is dropped, and a null id is
             // ignored.
-            Tints[mixerId] = new C3(c.r, c.g, c.b);
+            Tints[mixerId] = new ColorRgb(c.r, c.g, c.b);
         }
     }
 
     /// <summary>The colour a mixer mixes with - from the cache or recognisable set, then the registry when it is loaded, then the seed.</summary>
-    public static C3 Tint(string mixerId)
+    public static ColorRgb Tint(string mixerId)
     {
         if (string.IsNullOrEmpty(mixerId))
         {
-            return new C3(0.5f, 0.5f, 0.5f);
+            return new ColorRgb(0.5f, 0.5f, 0.5f);
         }
         if (Tints.TryGetValue(mixerId, out var known))
         {
@@ -234,7 +234,7 @@ public static class Palette
             {
                 // Only the first property's colour is used.
                 var pc = properties[0].ProductColor;
-                C3 c = new(pc.r, pc.g, pc.b);
+                ColorRgb c = new(pc.r, pc.g, pc.b);
                 Tints[mixerId] = c;
                 return c;
             }

@@ -65,10 +65,10 @@ namespace WeekendMarketMod
         /// change, because a change anywhere up a chain alters the colours of every product below
         /// it.
         /// </summary>
-        public static readonly Dictionary<string, C3> Memo
-            = new Dictionary<string, C3>(StringComparer.OrdinalIgnoreCase);
+        public static readonly Dictionary<string, ColorRgb> Memo
+            = new Dictionary<string, ColorRgb>(StringComparer.OrdinalIgnoreCase);
         /// <summary>
-        /// Holds the text of the C3 last written for each id by a prefix. Refresh compares it with
+        /// Holds the text of the ColorRgb last written for each id by a prefix. Refresh compares it with
         /// a fresh CoreOf result to skip products whose colours would not change.
         /// </summary>
         public static readonly Dictionary<string, string> Applied
@@ -207,17 +207,17 @@ namespace WeekendMarketMod
 
         // The colours this product carries, worked out along its chain of
         // parents and the ingredients mixed into each.
-        public static C3 CoreOf(string id, int depth = 0)
+        public static ColorRgb CoreOf(string id, int depth = 0)
         {
             // A cached value is returned even in base mode. BaseColours removes each id's entry
             // first so a mix-style result is not reused there.
-            C3 memo;
+            ColorRgb memo;
             if (Memo.TryGetValue(id, out memo)) return memo;
             // Depth 40 caps long chains. In base mode the top-level call always gives the root
             // colour, whatever links exist.
             if (depth > 40 || (_baseCall && depth == 0) || IsBase(id))
             {
-                C3 root = Palette.Root(id);
+                ColorRgb root = Palette.Root(id);
                 return (Memo[id] = root);
             }
             Link l;
@@ -226,7 +226,7 @@ namespace WeekendMarketMod
             if (!Links.TryGetValue(id, out l) || l == null || string.IsNullOrEmpty(l.Parent)
                 || string.Equals(l.Parent, id, StringComparison.OrdinalIgnoreCase))
             {
-                C3 root = Palette.Root(id);
+                ColorRgb root = Palette.Root(id);
                 return (Memo[id] = root);
             }
             // The product's own root colour stands in while its parents are
@@ -261,7 +261,7 @@ namespace WeekendMarketMod
                 // Note runs before the colon check, so mod-made chains still get their links
                 // recorded even though their colours are left alone.
                 string id = __instance.ID; Note(id); if (FromModded(id)) return;
-                C3 c = CoreOf(id, 0);
+                ColorRgb c = CoreOf(id, 0);
                 Color32 main, leaf, lf, stem;
                 Palette.Weed(c, id, out main, out leaf, out lf, out stem);
                 // One saved slot per product kind, so each prefix relies on its own postfix
@@ -292,7 +292,7 @@ namespace WeekendMarketMod
             {
                 if (__instance == null || !Eligible(__instance.ID)) return;
                 string id = __instance.ID; Note(id); if (FromModded(id)) return;
-                C3 c = CoreOf(id, 0);
+                ColorRgb c = CoreOf(id, 0);
                 Color32 bright, dark;
                 Palette.Meth(c, out bright, out dark);
                 // The settings are read and written through the property's backing field; the
@@ -319,7 +319,7 @@ namespace WeekendMarketMod
             {
                 if (__instance == null || !Eligible(__instance.ID)) return;
                 string id = __instance.ID; Note(id); if (FromModded(id)) return;
-                C3 c = CoreOf(id, 0);
+                ColorRgb c = CoreOf(id, 0);
                 Color32 bright, dark;
                 Palette.Cocaine(c, out bright, out dark);
                 _cokeWas = __instance._AppearanceSettings_k__BackingField;
@@ -344,7 +344,7 @@ namespace WeekendMarketMod
             {
                 if (__instance == null || !Eligible(__instance.ID)) return;
                 string id = __instance.ID; Note(id); if (FromModded(id)) return;
-                C3 c = CoreOf(id, 0);
+                ColorRgb c = CoreOf(id, 0);
                 Color32 hood, stem; bool use; Color32 tint;
                 Palette.Shroom(c, id, out hood, out stem, out use, out tint);
                 _shroomWas = __instance._AppearanceSettings_k__BackingField;
@@ -693,8 +693,8 @@ namespace WeekendMarketMod
                 Il2CppScheduleOne.Product.ProductDefinition d = all[i]; if (d == null) continue;
                 string id = d.ID;
                 if (!Eligible(id) || !Created.Contains(id) || FromModded(id)) continue;
-                C3 want = CoreOf(id, 0);
-                // The comparison is on C3's text form, matching what the prefixes store in
+                ColorRgb want = CoreOf(id, 0);
+                // The comparison is on ColorRgb's text form, matching what the prefixes store in
                 // Applied.
                 string was; if (Applied.TryGetValue(id, out was) && was == want.ToString()) continue;
                 // InPlace calls the game generator, whose patched prefix writes the new colours
