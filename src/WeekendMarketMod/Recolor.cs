@@ -217,8 +217,7 @@ namespace WeekendMarketMod
             // colour, whatever links exist.
             if (depth > 40 || (_baseCall && depth == 0) || IsBase(id))
             {
-                ColorRgb root = Palette.Root(id);
-                return (Memo[id] = root);
+                return Memo[id] = Palette.Root(id);
             }
             Link l;
             // A missing, null, parentless or self-parented link also falls back to the root
@@ -226,8 +225,7 @@ namespace WeekendMarketMod
             if (!Links.TryGetValue(id, out l) || l == null || string.IsNullOrEmpty(l.Parent)
                 || string.Equals(l.Parent, id, StringComparison.OrdinalIgnoreCase))
             {
-                ColorRgb root = Palette.Root(id);
-                return (Memo[id] = root);
+                return Memo[id] = Palette.Root(id);
             }
             // The product's own root colour stands in while its parents are
             // worked out, so a loop in the links ends there.
@@ -262,12 +260,12 @@ namespace WeekendMarketMod
                 // recorded even though their colours are left alone.
                 string id = __instance.ID; Note(id); if (FromModded(id)) return;
                 ColorRgb c = CoreOf(id, 0);
-                Color32 main, leaf, lf, stem;
-                Palette.Weed(c, id, out main, out leaf, out lf, out stem);
+                Color32 main, sec, leaf, stem;
+                Palette.Weed(c, id, out main, out sec, out leaf, out stem);
                 // One saved slot per product kind, so each prefix relies on its own postfix
                 // running next for the same call.
                 _weedWas = __instance.appearance;
-                __instance.appearance = new WeedAppearanceSettings(main, leaf, lf, stem);
+                __instance.appearance = new WeedAppearanceSettings(main, sec, leaf, stem);
                 // Applied is updated on every swap, including rebuilds started by Refresh. That is
                 // what lets Refresh skip a product the next time.
                 _weedSwap = true; Applied[id] = c.ToString();
@@ -345,10 +343,10 @@ namespace WeekendMarketMod
                 if (__instance == null || !Eligible(__instance.ID)) return;
                 string id = __instance.ID; Note(id); if (FromModded(id)) return;
                 ColorRgb c = CoreOf(id, 0);
-                Color32 hood, stem; bool use; Color32 tint;
-                Palette.Shroom(c, id, out hood, out stem, out use, out tint);
+                Color32 hood, stem; bool spots; Color32 spotsColor;
+                Palette.Shroom(c, id, out hood, out stem, out spots, out spotsColor);
                 _shroomWas = __instance._AppearanceSettings_k__BackingField;
-                __instance._AppearanceSettings_k__BackingField = new ShroomAppearanceSettings(hood, stem, use, tint);
+                __instance._AppearanceSettings_k__BackingField = new ShroomAppearanceSettings(hood, stem, spots, spotsColor);
                 _shroomSwap = true; Applied[id] = c.ToString();
             }
             catch (Exception ex) { Warn("shrooms", ex); }
@@ -489,7 +487,6 @@ namespace WeekendMarketMod
         public static int _baseTries;
         public static float _nextBase, _nextDirty;
 
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
         public struct ProductSet { public HashSet<IntPtr> seen; public List<ProductDefinition> list; }
 
         public static void AddProduct(ProductDefinition d, ref ProductSet a)
