@@ -312,7 +312,6 @@ public static class Mixers
                 // The eight mixers are spaced 45 degrees apart on a ring of radius 60. For
                 // example, i = 2 gives an angle of pi/2 and a position of (0, 60).
                 float ang = i * Mathf.PI * 2f / All.Length;
-                var spec_ = spec;
                 // The effect is built first because the item below attaches it through WithEffect.
                 spec.Effect = EffectCreator.CreateBuilder()
                     .WithBasicInfo(spec.FxId, spec.FxName, spec.FxBlurb)
@@ -324,10 +323,10 @@ public static class Mixers
                     // Each mixer sits at its own angle on a ring of the mixing map.
                     .WithMixMapPlacement(
                         new Vector2(Mathf.Cos(ang), Mathf.Sin(ang)) * 60f, 0.5f)
-                    .WithBehavior(p => Fx.PlayerOn(spec_.FxKey))
-                    .WithClearBehavior(p => Fx.PlayerOff(spec_.FxKey))
-                    .WithNpcBehavior(n => Fx.NpcOn(n, spec_))
-                    .WithNpcClearBehavior(n => Fx.NpcOff(n, spec_))
+                    .WithBehavior(p => Fx.PlayerOn(spec.FxKey))
+                    .WithClearBehavior(p => Fx.PlayerOff(spec.FxKey))
+                    .WithNpcBehavior(n => Fx.NpcOn(n, spec))
+                    .WithNpcClearBehavior(n => Fx.NpcOff(n, spec))
                     .Build();
 
                 // The item starts with a flat icon drawn from the tint; RenderIcon later replaces
