@@ -33,7 +33,7 @@ public static class Market
     /// A fixed id for the map marker, so Marker can remove an earlier marker with the same id
     /// before making a new one.
     /// </summary>
-    public const string PoiId = "eldelio.weekendmarket:market";
+    public const string PoiId = Ids.Ns + "market";
 
     /// <summary>
     /// _template is the loaded model, kept for reuse across builds; _stall is the live copy in the

@@ -335,8 +335,8 @@ public sealed class MixerSpec
     /// <summary>
     /// Item ID and effect ID share one prefix, and Registry lookups in Mixers use Id.
     /// </summary>
-    public string Id => "eldelio.weekendmarket:" + Key;
-    public string FxId => "eldelio.weekendmarket:" + FxKey;
+    public string Id => Ids.Ns + Key;
+    public string FxId => Ids.Ns + FxKey;
 
     // Filled in while the catalogue is being built.
     public S1API.Properties.CustomEffect Effect;
